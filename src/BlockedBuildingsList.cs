@@ -671,7 +671,7 @@ namespace ProductionBottlenecks
                     }, true);
                 // Diagnosis Item1 is the blocker kind and Item2 is the reason text shown in the
                 // row.
-                if (diagnosis.Item1 == BlockerKind.Healthy) continue;
+                if (diagnosis.Item1 == BlockerKind.None) continue;
                 // Filtered blockers still count, so the empty notice can say the filters hide
                 // results.
                 if (!settings.Includes(diagnosis.Item1)) { hasFilteredWarnings = true; continue; }

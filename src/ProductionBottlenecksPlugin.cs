@@ -498,7 +498,7 @@ namespace ProductionBottlenecks
                     tip == null || !tip.IsOpen()) return;
                 string text = TooltipLabel(tip).text;
                 ResourceType missing = building.GetMissingResource();
-                ResourceData resource = missing != ResourceType.None && RaceManager.Instance != null
+                ResourceData resource = missing != ResourceType.none && RaceManager.Instance != null
                     ? RaceManager.Instance.GetResourceData(missing) : null;
                 // The game's tooltip counts as a known warning only if its text matches the
                 // localized missing-resource or bad-weather message for this building.
@@ -517,7 +517,7 @@ namespace ProductionBottlenecks
                         store.SpaceForResource(output, false) <= 0)
                     {
                         nativeWarning = true;
-                        instance.emptyOutputWarning = output == ResourceType.None ||
+                        instance.emptyOutputWarning = output == ResourceType.none ||
                             store.GetStorageSpace(output) == 0;
                     }
                 }
