@@ -22,12 +22,11 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID; this.Name = Name; this.Version = new Version(Version);
+            this.GUID = GUID; this.Name = Name;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public static class Paths
@@ -71,9 +70,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string description, T value) { Description = description; Value = value; }
+        internal ConfigEntry(T value) { Value = value; }
 
-        public string Description { get; }
         public T Value { get; set; }
     }
 
@@ -102,8 +100,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get { return path; } }
-
         /// <summary>The value from the file when it holds the key, else the default; the file is
         /// then written with every entry bound so far. Binding a key again returns its entry.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -115,7 +111,7 @@ namespace BepInEx.Configuration
                 try { value = Parse<T>(text); }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException) { }
             }
-            var entry = new ConfigEntry<T>(description, value);
+            var entry = new ConfigEntry<T>(value);
             entries[(section, key)] = entry;
             bound.Add((section, key, () => "# " + description + Environment.NewLine + key + " = " + Format(entry.Value)));
             Save();

@@ -14,7 +14,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Center, MidlineLeft }
+    public enum TextAlignmentOptions { Center, MidlineLeft }
     public enum TextOverflowModes { Overflow, Ellipsis }
 
     public class TMP_Asset : ScriptableObject { }

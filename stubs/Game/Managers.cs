@@ -166,14 +166,10 @@ namespace SuperFantasyKingdom
         {
             var label = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
             label.transform.SetParent(parent, false);
-            label.font = Font;
             label.fontSize = size;
             label.text = text;
             return label;
         }
-
-        private static TMP_FontAsset font;
-        internal static TMP_FontAsset Font { get { return font != null ? font : font = ScriptableObject.CreateInstance<TMP_FontAsset>(); } }
 
         /// <summary>The three UI prefabs, the resource icons and their atlas.</summary>
         internal static void LoadResources()

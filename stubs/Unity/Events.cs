@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase { }
 
@@ -18,10 +17,5 @@ namespace UnityEngine.Events
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0); }
-    }
+    public class UnityEvent<T0> : UnityEventBase { }
 }

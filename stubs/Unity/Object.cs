@@ -35,10 +35,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
         public override int GetHashCode() { return id; }
-        public override string ToString() { return name; }
 
         public static void Destroy(Object obj)
         {
@@ -56,8 +54,6 @@ namespace UnityEngine
             Engine.SyncTree(copy);
             return (T)map[original];
         }
-
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
 
         public static T FindObjectOfType<T>() where T : Object
         {
@@ -83,8 +79,6 @@ namespace UnityEngine
         [NonSerialized] private bool active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-
         /// <summary>A RectTransform in the list replaces the Transform.</summary>
         public GameObject(string name, params Type[] components)
         {
@@ -104,7 +98,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
 
         public bool activeInHierarchy

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Unity engine: screen, time, resources, cameras and canvases, sprites and
- * textures, renderers and 2D colliders. Nothing is drawn. Stand-in only: Screen.width, height and
- * safeArea are settable (the safe area defaults to the whole screen); Resources.Register fills the
+ * textures, renderers and 2D colliders. Nothing is drawn. Stand-in only: Screen.safeArea is settable
+ * (it defaults to the whole 1920 by 1080 screen); Resources.Register fills the
  * registry that Resources.Load reads; Shader.Register ships a shader name; Sprite's packing
  * properties are settable; Camera maps orthographically at Camera.PixelsPerUnit.
  */
@@ -14,8 +14,8 @@ namespace UnityEngine
     public static class Screen
     {
         private static Rect? safe;
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
         public static Rect safeArea { get { return safe ?? new Rect(0f, 0f, width, height); } set { safe = value; } }
         internal static void Reset() { width = 1920; height = 1080; safe = null; }
     }
@@ -118,9 +118,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
         public bool packed { get; set; }
         public SpritePackingMode packingMode { get; set; } = SpritePackingMode.Rectangle;
         public SpritePackingRotation packingRotation { get; set; }
@@ -128,7 +126,7 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
             uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite { texture = texture, textureRect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
+            return new Sprite { texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit };
         }
     }
 
@@ -141,8 +139,7 @@ namespace UnityEngine
 
     public sealed class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; private set; }
+        public Material(Shader shader) { }
         public Texture mainTexture { get; set; }
     }
 

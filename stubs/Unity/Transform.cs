@@ -17,7 +17,7 @@ namespace UnityEngine
         private Vector3 local;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value); } }
+        public Transform parent { get { return parentTransform; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
@@ -36,13 +36,11 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point) { return position + Vector3.Scale(lossyScale, point); }
 
-        public Vector3 InverseTransformPoint(Vector3 point)
+        private Vector3 InverseTransformPoint(Vector3 point)
         {
             Vector3 scale = lossyScale, offset = point - position;
             return new Vector3(offset.x / scale.x, offset.y / scale.y, offset.z / scale.z);
         }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

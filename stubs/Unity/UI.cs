@@ -2,7 +2,7 @@
  * Stand-in for the Unity engine: UnityEngine.UI. Graphics, selectables, buttons, scroll views and
  * the layout components hold their data; nothing is drawn and layout groups, content size fitters
  * and masks do not arrange anything. What works: Selectable's state follows pointer and selection
- * events and calls DoStateTransition, Button.onClick runs on a click, ScrollRect's normalized
+ * events and calls DoStateTransition, Button.onClick runs its listeners, ScrollRect's normalized
  * position moves its content, and LayoutRebuilder sizes each LayoutElement to its preferred height.
  */
 using System;
@@ -40,33 +40,29 @@ namespace UnityEngine.UI
 
     public struct SpriteState
     {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+        public Sprite highlightedSprite, selectedSprite;
     }
 
-    public struct ColorBlock
-    {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-    }
+    /// <summary>Copied from button to button; no tint is drawn.</summary>
+    public struct ColorBlock { }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
         IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
-        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected }
 
         public Graphic targetGraphic;
         public ColorBlock colors;
         public Transition transition = Transition.ColorTint;
         public SpriteState spriteState;
         public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
-        public bool interactable = true;
         [NonSerialized] private bool pointerInside, pointerDown, hasSelection;
 
         protected SelectionState currentSelectionState
         {
             get
             {
-                if (!interactable) return SelectionState.Disabled;
                 if (pointerDown) return SelectionState.Pressed;
                 if (hasSelection) return SelectionState.Selected;
                 return pointerInside ? SelectionState.Highlighted : SelectionState.Normal;
@@ -86,16 +82,11 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; Evaluate(); }
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (isActiveAndEnabled && interactable) onClick.Invoke();
-        }
     }
 
     public class Scrollbar : Selectable
@@ -130,7 +121,7 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f;
-        public float flexibleWidth = -1f, flexibleHeight = -1f;
+        public float flexibleWidth = -1f;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour

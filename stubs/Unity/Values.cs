@@ -73,7 +73,6 @@ namespace UnityEngine
         public float xMax { get { return x + width; } }
         public float yMax { get { return y + height; } }
         public Vector2 size { get { return new Vector2(width, height); } }
-        public bool Contains(Vector2 point) { return point.x >= xMin && point.x <= xMax && point.y >= yMin && point.y <= yMax; }
     }
 
     public struct Bounds
