@@ -235,9 +235,9 @@ namespace ProductionBottlenecks.Tests
             Vector2 below = ScreenPoint(farm) - new Vector2(0f, 24f);
             Assert.Equal("Workers 0/2", TooltipText);
             Assert.Equal(below, (Vector2)Tip.transform.position);
-            Input.virtualCursor = new Vector2(100f, 100f);
+            GameCamera.Instance.SetPosition(new Vector3(1f, 0f, 0f));
             Engine.Frame();
-            Assert.Equal(below, (Vector2)Tip.transform.position);
+            Assert.Equal(below - new Vector2(100f, 0f), (Vector2)Tip.transform.position);
 
             Input.gamepadInUse = false;
             Input.pointer = new Vector2(700f, 300f);

@@ -54,13 +54,14 @@ namespace ProductionBottlenecks.Tests
             List list = OpenList(buildings[0]);
             EventSystem.current.SetSelectedGameObject(list.Row(2).gameObject);
 
+            buildings[1].storage.quantities[(int)SuperFantasyKingdom.ResourceType.Wood] = 0;
             buildings[2].possibleWorkers = 1;
             Unstaffed("Mill", 8f, 2f);
             Wait(0.25f);
 
-            Assert.Equal(new[] { "Sawmill", "Woodcutter", "Quarry", "Bakery", "Mill", "Outpost" },
+            Assert.Equal(new[] { "Sawmill", "Quarry", "Bakery", "Mill", "Outpost" },
                 System.Array.ConvertAll(list.Rows, row => row.Split('|')[0]));
-            Assert.Same(list.Row(2).gameObject, EventSystem.current.currentSelectedGameObject);
+            Assert.Same(list.Row(1).gameObject, EventSystem.current.currentSelectedGameObject);
         }
 
         [Fact]
