@@ -1,5 +1,5 @@
 /*
- * Stands in for the game (Super Fantasy Kingdom): its buildings. Each getter the plug-in calls
+ * Stands in for the game: its buildings. Each getter the plug-in calls
  * reads plain state that the host sets (workers, recipes, queue, missing resource, weather, size,
  * upgrade, outside, icon, title, removal). The stall marker is the child SpriteRenderer that
  * GetOutOfWorkRenderer returns; CityManager.Place builds a building with it.

@@ -1,5 +1,5 @@
 /*
- * Stands in for the game (Super Fantasy Kingdom): its managers, each a MonoBehaviour with a static
+ * Stands in for the game: its managers, each a MonoBehaviour with a static
  * Instance. Stand-in only: GameManager.Boot builds what the game holds when a save is loaded (the
  * screen-space Canvas, the managers, the UI, the EventSystem, the prefabs in Resources, the
  * resource atlas and the game's version), and CityManager.Place places a building. The cursor and

@@ -1,5 +1,5 @@
 /*
- * Stands in for the game (Super Fantasy Kingdom): resources, recipes, storage and the race's
+ * Stands in for the game: resources, recipes, storage and the race's
  * resource data. Plain state that the host sets; the getters read it back.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Stands in for the game (Super Fantasy Kingdom): its UI. UIManager.Build (stand-in only, called
+ * Stands in for the game: its UI. UIManager.Build (stand-in only, called
  * by GameManager.Boot) makes the tooltip, the inspection overlay frame and the resource bar under
  * the Canvas. The tooltip shows a text in a frame sized to it plus 20 by 10 and follows the cursor
  * while asked to; the overlay frame shows a building's panel and hides on close; hovering a
