@@ -92,8 +92,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
     }
@@ -106,7 +104,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width; this.height = height;
             pixels = new Color32[width * height];
         }
 
@@ -153,12 +150,11 @@ namespace UnityEngine
         public Sprite sprite;
     }
 
-    public class Collider2D : Behaviour
+    public abstract class Collider2D : Behaviour
     {
         public bool isTrigger;
-        public Vector2 offset;
 
-        public virtual Bounds bounds { get { return new Bounds(transform.position + (Vector3)offset, Vector3.zero); } }
+        public abstract Bounds bounds { get; }
 
         public bool OverlapPoint(Vector2 point)
         {
@@ -169,7 +165,7 @@ namespace UnityEngine
 
     public sealed class BoxCollider2D : Collider2D
     {
-        public Vector2 size = Vector2.one;
+        public Vector2 size = Vector2.one, offset;
 
         public override Bounds bounds
         {
