@@ -51,7 +51,6 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject copy = Engine.CopyTree(source, map);
             copy.transform.SetParent(parent, false);
-            Engine.SyncTree(copy);
             return (T)map[original];
         }
 
