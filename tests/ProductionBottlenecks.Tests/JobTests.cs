@@ -45,6 +45,11 @@ namespace ProductionBottlenecks.Tests
             Engine.Frame();
             Assert.False(Harmony.HasAnyPatches(Id));
             Assert.Equal(1, OverlayManager.Instance.GetOverlaySelection().childCount);
+
+            Log.GetStringBuilder().Clear();
+            Application.version = "0.8.x";
+            Load();
+            Assert.Contains("untested", Log.ToString().Split('\n')[0]);
         }
 
         [Fact]
@@ -87,23 +92,21 @@ namespace ProductionBottlenecks.Tests
         [Fact]
         public void TheGamesOwnWarningsAreReplacedByTheReason()
         {
-            var woodcutter = City.Place<BuildingCity>("Woodcutter", new Vector2(-2f, 0f));
-            woodcutter.producer = true;
-            woodcutter.resource = ResourceType.Wood;
-            woodcutter.storage.spaces[(int)ResourceType.Wood] = woodcutter.storage.quantities[(int)ResourceType.Wood] = 10;
-            var quarry = Unstaffed("Quarry", 0f);
-            quarry.weatherRestriction = SuperFantasyKingdom.Weather.WeatherTypes.Rain;
+            BuildingCity[] buildings = SmallCity();
             var mine = City.Place<BuildingCity>("Mine", new Vector2(2f, 0f));
             mine.producer = true;
             mine.resource = ResourceType.Stone;
             Load();
 
-            Hover(woodcutter);
+            Hover(buildings[0]);
+            Assert.Equal("Sawmill\n<sprite name=\"Wood\"> Needs 1 Wood", TooltipText);
+            Leave(buildings[0]);
+            Hover(buildings[1]);
             Assert.Equal("Woodcutter\n<sprite name=\"Wood\"> Output storage full", TooltipText);
-            Leave(woodcutter);
-            Hover(quarry);
+            Leave(buildings[1]);
+            Hover(buildings[3]);
             Assert.Equal("Quarry\nWaiting for better weather", TooltipText);
-            Leave(quarry);
+            Leave(buildings[3]);
             // The game warns of a full store for an output slot with no room at all; the plug-in
             // finds nothing wrong and gives the title back.
             mine.GetComponent<SuperFantasyKingdom.Clickable.UIBuildingOverlay>().OnPointerEnter(
@@ -138,7 +141,8 @@ namespace ProductionBottlenecks.Tests
             Set("Warning Locations", "BuildingPanel", false);
             farm.GetComponent<UIBuildingOverlay>().Open(false, "");
             Engine.Frame();
-            Assert.Null(OverlayManager.Instance.GetOverlaySelection().Find("OverlayElementText(Clone)"));
+            // The game's worker line and the launcher, no status line.
+            Assert.Equal(2, OverlayManager.Instance.GetOverlaySelection().childCount);
         }
 
         [Fact]

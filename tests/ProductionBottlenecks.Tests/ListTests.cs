@@ -78,14 +78,14 @@ namespace ProductionBottlenecks.Tests
             Engine.Frame();
             var viewport = (RectTransform)content.parent;
             Vector3[] corners = new Vector3[4];
-            Assert.True(content.anchoredPosition.y > 0f);
             Assert.Equal(11 * 80f + 74f - viewport.rect.height, content.anchoredPosition.y, 2);
 
             var frame = (RectTransform)OverlayManager.Instance.transform.Find("Frame");
             ((RectTransform)frame.Find("Panel")).GetWorldCorners(corners);
             Assert.Equal(214f, corners[0].y, 2);
-            ((RectTransform)frame.Find("HeaderContainer/Header")).GetWorldCorners(corners);
-            Assert.True(corners[2].y <= 1000f - 14f);
+            // The rows' window spans 14 units inside the safe area's bottom and the resource bar's
+            // bottom (1000), less the frame's fixed 134.
+            Assert.Equal(1000f - 14f - 214f - 134f, ((RectTransform)list.Root.Find("Building rows")).rect.height, 2);
         }
 
         [Fact]
