@@ -426,7 +426,7 @@ sealed class BlockedBuildingsList : MonoBehaviour {
     }
 
     float AvailableHeight() {
-        var canvas = scroll.GetComponentInParent<Canvas>().rootCanvas;
+        var canvas = GetComponentInParent<Canvas>().rootCanvas;
         var camera = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
         var localOrigin = RectTransformUtility.WorldToScreenPoint(camera, transform.position);
         // Screen pixels per local unit, floored at 0.01 so the division below cannot blow up.

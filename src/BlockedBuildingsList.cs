@@ -574,7 +574,7 @@ namespace ProductionBottlenecks
         // units; also records the screen edges that LateUpdate keeps the window within.
         private float AvailableHeight()
         {
-            var canvas = scroll.GetComponentInParent<Canvas>().rootCanvas;
+            var canvas = GetComponentInParent<Canvas>().rootCanvas;
             var screenCamera = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
             var center = RectTransformUtility.WorldToScreenPoint(screenCamera, transform.position);
             float pixelsPerUnit = Mathf.Max(0.01f, RectTransformUtility.WorldToScreenPoint(
