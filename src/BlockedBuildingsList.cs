@@ -669,12 +669,10 @@ namespace ProductionBottlenecks
                         statusIcon = ResourceIcon.Glyph(promptStyle, name);
                         return null;
                     }, true);
-                // Diagnosis Item1 is the blocker kind and Item2 is the reason text shown in the
-                // row.
-                if (diagnosis.Item1 == BlockerKind.None) continue;
+                if (diagnosis.kind == BlockerKind.None) continue;
                 // Filtered blockers still count, so the empty notice can say the filters hide
                 // results.
-                if (!settings.Includes(diagnosis.Item1)) { hasFilteredWarnings = true; continue; }
+                if (!settings.Includes(diagnosis.kind)) { hasFilteredWarnings = true; continue; }
                 // New rows are appended under content and then moved into place by the
                 // sibling-index check below.
                 if (!entries.TryGetValue(building, out var entry)) entries.Add(building, entry = AddRow(building));
@@ -689,7 +687,7 @@ namespace ProductionBottlenecks
                 entry.Icon.sprite = icon;
                 entry.Icon.enabled = icon != null;
                 entry.Title = title;
-                entry.Reason = diagnosis.Item2;
+                entry.Reason = diagnosis.message;
                 entry.StatusIcon = statusIcon ?? string.Empty;
             }
         }
@@ -701,7 +699,7 @@ namespace ProductionBottlenecks
             var city = CityManager.Instance;
             if (building == null || !building.isActiveAndEnabled || building.ShouldRemove() || city == null ||
                 !(city.GetBuildings().Contains(building) || city.GetOutposts().Contains(building)) ||
-                !settings.Includes(ProductionStatus.Diagnose(building, null, null, false).Item1))
+                !settings.Includes(ProductionStatus.Diagnose(building, null, null, false).kind))
             {
                 Refresh(opening: false);
                 return;
@@ -733,7 +731,7 @@ namespace ProductionBottlenecks
                             (objectPosition.x, objectPosition.y), bounds.extents.x,
                             bounds.extents.y, hit.isTrigger, (x, y) => IsClearVisitPoint(hit, new Vector2(x, y)));
                         if (visitPoint == null) continue;
-                        point = new Vector3(visitPoint.Value.Item1, visitPoint.Value.Item2, bounds.center.z);
+                        point = new Vector3(visitPoint.Value.x, visitPoint.Value.y, bounds.center.z);
                         visitedRegion = hit;
                         break;
                     }

@@ -34,8 +34,8 @@ internal static class VisitPoint
                 for (var dx = -1; dx <= 1; dx++)
                 {
                     if (dx == 0 && dy == 0) continue;
-                    var candidate = (center.x + dx * halfWidth * inset, center.y + dy * halfHeight * inset);
-                    if (clear(candidate.Item1, candidate.Item2)) return candidate;
+                    var candidate = (x: center.x + dx * halfWidth * inset, y: center.y + dy * halfHeight * inset);
+                    if (clear(candidate.x, candidate.y)) return candidate;
                 }
         return null;
     }
