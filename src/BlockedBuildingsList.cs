@@ -300,7 +300,7 @@ namespace ProductionBottlenecks
             var buttonsLayout = buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
             buttonsLayout.childControlHeight = buttonsLayout.childControlWidth = true;
             buttonsLayout.childForceExpandWidth = false;
-            buttonsLayout.spacing = 6f;
+            buttonsLayout.spacing = Gap;
             back = AddBack(buttons);
             // Back's caption serves as the style source for the visit hint and for status icons
             // built in Collect.
@@ -767,8 +767,7 @@ namespace ProductionBottlenecks
         private static bool IsClearVisitPoint(Collider2D target, Vector2 point)
         {
             if (!target.OverlapPoint(point)) return false;
-            const float occupancyTolerance = 0.18f;
-            var nearby = Physics2D.OverlapCircleAll(point, occupancyTolerance, ShaderParameters.LayerMaskUI);
+            var nearby = Physics2D.OverlapCircleAll(point, VisitPoint.Clearance, ShaderParameters.LayerMaskUI);
             return nearby.Length == 1 && nearby[0] == target;
         }
 

@@ -18,6 +18,7 @@ using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;
 using SuperFantasyKingdom.Clickable;
 using SuperFantasyKingdom.UI;
+using SuperFantasyKingdom.Weather;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -503,7 +504,7 @@ namespace ProductionBottlenecks
                 // The game's tooltip counts as a known warning only if its text matches the
                 // localized missing-resource or bad-weather message for this building.
                 bool nativeWarning = (resource != null && text == ___stringMissing.GetLocalizedString(resource.GetName())) ||
-                    (building.GetWeatherRestriction() != 0 && text == ___stringBadWeather.GetLocalizedString());
+                    (building.GetWeatherRestriction() != WeatherTypes.Clear && text == ___stringBadWeather.GetLocalizedString());
                 if (!nativeWarning && building.IsProducer() &&
                     text == ___stringStorageFull.GetLocalizedString())
                 {
