@@ -62,11 +62,12 @@ internal sealed class SteppedButton : Button
         if (steppedEdge != null) return steppedEdge;
         // The 25 characters fill a 5x5 grid: W sets white, K sets a near-black shade, and a space
         // leaves the default transparent pixel.
-        var pixels = new Color32["  W   WKW WK KW WKW   W  ".Length];
-        for (var i = 0; i < "  W   WKW WK KW WKW   W  ".Length; i++)
+        const string art = "  W   WKW WK KW WKW   W  ";
+        var pixels = new Color32[art.Length];
+        for (var i = 0; i < art.Length; i++)
         {
-            if ("  W   WKW WK KW WKW   W  "[i] == 'W') pixels[i] = Color.white;
-            if ("  W   WKW WK KW WKW   W  "[i] == 'K') pixels[i] = new Color32(6, 6, 8, 255); // darkens rather than leaving a translucent shade
+            if (art[i] == 'W') pixels[i] = Color.white;
+            if (art[i] == 'K') pixels[i] = new Color32(6, 6, 8, 255); // darkens rather than leaving a translucent shade
         }
         var texture = new Texture2D(5, 5, TextureFormat.RGBA32, false) { name = "Production Bottlenecks button edge", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
         texture.SetPixels32(pixels);
