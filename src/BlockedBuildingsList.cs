@@ -405,7 +405,7 @@ namespace ProductionBottlenecks
         private void Update()
         {
             if (Time.unscaledTime >= nextRefresh) Refresh(opening: false);
-            var current = UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject;
+            var current = EventSystem.current?.currentSelectedGameObject;
             if (current != lastSelection) RevealSelection(current);
         }
 
@@ -440,7 +440,7 @@ namespace ProductionBottlenecks
         private void Refresh(bool opening)
         {
             nextRefresh = Time.unscaledTime + 0.2f;
-            var current = UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject;
+            var current = EventSystem.current?.currentSelectedGameObject;
             // The selected row's sibling index equals its index in rows, because Collect keeps
             // sibling order in step with list order.
             int selectedIndex = current != null && current.transform.parent == content
@@ -715,7 +715,7 @@ namespace ProductionBottlenecks
                 EventSystem.current != null;
             var interactive = building.GetComponent<Collider2D>();
             // Aims at the collider's center when one exists, otherwise at the transform.
-            var point = interactive != null ? (Vector3)interactive.bounds.center : building.transform.position;
+            var point = interactive != null ? interactive.bounds.center : building.transform.position;
             Collider2D visitedRegion = null;
             // With a gamepad and no inspection, searches the overlay's enabled UI-layer colliders
             // whose pointer-enter handler is the overlay itself. VisitPoint.Choose picks a point

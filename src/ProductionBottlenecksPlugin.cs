@@ -394,7 +394,7 @@ namespace ProductionBottlenecks
             Vector3 position = Vector3.zero;
             if (gamepad)
             {
-                position = (Vector3)GamepadManager.Instance.GetCursorPosition();
+                position = GamepadManager.Instance.GetCursorPosition();
                 position.y -= 24f * SettingsManager.Instance.GetUIScaling();
             }
             else tip.FollowMouse();
