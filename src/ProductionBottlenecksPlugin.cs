@@ -230,13 +230,13 @@ namespace ProductionBottlenecks
             Camera camera = GameCamera.Instance != null ? GameCamera.Instance.GetCamera() : null;
             if (camera != null)
             {
-                Vector3 world = camera.WorldToScreenPoint(workerCountBuilding.transform.position);
-                if (world.z > 0) point = world;
+                Vector3 screenPoint = camera.WorldToScreenPoint(workerCountBuilding.transform.position);
+                if (screenPoint.z > 0) point = screenPoint;
             }
             TextMeshProUGUI text = TooltipLabel(tip);
-            Vector3 frame = TooltipFrame(tip).lossyScale;
+            Vector3 scale = TooltipFrame(tip).lossyScale;
             (float width, float height) = (
-                (text.preferredWidth + 20f) * frame.x, (text.preferredHeight + 10f) * frame.y);
+                (text.preferredWidth + 20f) * scale.x, (text.preferredHeight + 10f) * scale.y);
             Rect area = Screen.safeArea;
             (float x, float y) = HoverTooltip.FitBelowFocus(
                 (point.x, point.y - 24f * SettingsManager.Instance.GetUIScaling()),

@@ -112,10 +112,10 @@ internal static class ProductionStatus
             // A sizeless building whose upgrade can be activated lacks staff when the upgrade is
             // inactive; any other building lacks staff when it has worker slots but no possible
             // workers and no possible jobs.
-            var canStaff = city.GetBuildingSize() == BuildingSize.None && city.CanUpgradeBeActivated()
+            var lacksStaff = city.GetBuildingSize() == BuildingSize.None && city.CanUpgradeBeActivated()
                 ? !city.IsUpgradeActive()
                 : city.GetMaxWorkers() > 0 && city.GetPossibleWorkers() == 0 && city.GetPossibleJobs() == 0;
-            if (canStaff)
+            if (lacksStaff)
                 return (BlockerKind.NoWorker, WithIcon(glyphTag?.Invoke("IconWorking"), "No worker assigned"));
         }
         // Only checked when the building has an output slot; zero or negative remaining space
