@@ -67,8 +67,8 @@ internal static class ResourceIcon
         // maps straight onto the texture.
         if (sprite.texture == null || sprite.packed && (sprite.packingMode == SpritePackingMode.Tight || sprite.packingRotation != SpritePackingRotation.None)) return null;
         var rect = sprite.textureRect;
-        var material = Shader.Find("TextMeshPro/Sprite");
-        if (material == null || rect.width <= 0f || rect.height <= 0f) return null;
+        var shader = Shader.Find("TextMeshPro/Sprite");
+        if (shader == null || rect.width <= 0f || rect.height <= 0f) return null;
         var key = "ProductionBottlenecks_" + sprite.GetInstanceID();
         var hash = TMP_TextUtilities.GetSimpleHashCode(key);
         // Underscores are added until the hash is not yet registered, so a new asset never
@@ -81,7 +81,7 @@ internal static class ResourceIcon
         var customAsset = ScriptableObject.CreateInstance<TMP_SpriteAsset>();
         customAsset.name = key;
         customAsset.spriteSheet = sprite.texture;
-        customAsset.material = new Material(material) { mainTexture = sprite.texture };
+        customAsset.material = new Material(shader) { mainTexture = sprite.texture };
         // The single entry covers the sprite's texture rectangle; yOffset equal to the height puts
         // its top one sprite height above the baseline, and the advance equals its width.
         customAsset.spriteInfoList = new List<TMP_Sprite>
